@@ -1,0 +1,3 @@
+namespace WinTools.Core;
+
+public abstract record MdBlock;
