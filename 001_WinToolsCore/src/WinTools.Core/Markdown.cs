@@ -14,6 +14,11 @@ using System.Text.RegularExpressions;
 /// </summary>
 public enum MdStyle { Text, Bold, Italic, BoldItalic, Code, Strike, Link }
 
+public enum TokKind { Plain, Keyword, String, Comment, Number, Type, Func, Punct, Added, Removed, Meta }
+
+/// <summary>Токен подсветки: вид и текст.</summary>
+public record Tok(TokKind Kind, string Text);
+
 public record struct MdInline(MdStyle Style, string Text, string? Url);
 
 public abstract record MdBlock;

@@ -248,7 +248,7 @@ public class DriversPage
             btn = Ui.Btn("Установить", async () =>
             {
                 btn.IsEnabled = false;
-                var rr = await w.RunTool("InstallDriver", new { instance_id = inst, update_id = c.Id, name = c.Title, version = c.Version });
+                var rr = await w.RunTool("InstallDriver", new { instance_id = inst, update_id = c.Id, title = c.Title, version = c.Version });
                 status.Text = (rr.Ok ? "✓ " : "✕ ") + rr.Content;
                 status.Foreground = App.Brush(rr.Ok ? "Ok" : "Bad");
                 btn.IsEnabled = true;

@@ -34,10 +34,10 @@ public class RepairPage
         var cleanOut = Ui.Muted("");
         page.Children.Add(Ui.Row(
             Ui.Btn("Оценить объём", async () => {
-                cleanOut.Text = (await w.RunTool("Cleanup", new { keys = boxes.Where(b => b.box.IsChecked == true).Select(b => b.key).ToList(), dry_run = true })).Content;
+                cleanOut.Text = (await w.RunTool("Cleanup", new { targets = boxes.Where(b => b.box.IsChecked == true).Select(b => b.key).ToList(), analyze = true })).Content;
             }, "Outline"),
             Ui.Btn("Очистить", async () => {
-                cleanOut.Text = (await w.RunTool("Cleanup", new { keys = boxes.Where(b => b.box.IsChecked == true).Select(b => b.key).ToList(), dry_run = false })).Content;
+                cleanOut.Text = (await w.RunTool("Cleanup", new { targets = boxes.Where(b => b.box.IsChecked == true).Select(b => b.key).ToList(), analyze = false })).Content;
             })));
         page.Children.Add(cleanOut);
 
@@ -61,7 +61,7 @@ public class RepairPage
             var row = new DockPanel();
             var btn = Ui.Btn("Запустить", async () => {
                 res.Text = "…";
-                var r = await w.RunTool("RunRepair", new { key });
+                var r = await w.RunTool("RunRepair", new { scenario = key });
                 res.Text = (r.Ok ? "✓ " : "✕ ") + MainWindow.Trim(r.Content, 1500);
             }, "Outline");
             DockPanel.SetDock(btn, Dock.Right);

@@ -73,7 +73,7 @@ public static class Highlight
         if (lang == "diff")
         {
             foreach (var ln in lines)
-                result.Add(new List<Tok> { new(ln.StartsWith("+") && !ln.StartsWith("+++") ? TokKind.Add : ln.StartsWith("-") && !ln.StartsWith("---") ? TokKind.Del : ln.StartsWith("@@") ? TokKind.Meta : TokKind.Plain, ln) });
+                result.Add(new List<Tok> { new(ln.StartsWith("+") && !ln.StartsWith("+++") ? TokKind.Added : ln.StartsWith("-") && !ln.StartsWith("---") ? TokKind.Removed : ln.StartsWith("@@") ? TokKind.Meta : TokKind.Plain, ln) });
             return result;
         }
 

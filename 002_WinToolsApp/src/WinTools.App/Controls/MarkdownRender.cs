@@ -239,8 +239,8 @@ public static class MarkdownRenderer
             foreach (var t in lines[n])
             {
                 var r = new Run(t.Text) { Foreground = TokBrush(t.Kind) };
-                if (t.Kind == TokKind.Add) r.Background = App.Brush("DiffAddBg");
-                if (t.Kind == TokKind.Remove) r.Background = App.Brush("DiffDelBg");
+                if (t.Kind == TokKind.Added) r.Background = App.Brush("DiffAddBg");
+                if (t.Kind == TokKind.Removed) r.Background = App.Brush("DiffDelBg");
                 if (t.Kind == TokKind.Comment) r.FontStyle = FontStyles.Italic;
                 para.Inlines.Add(r);
                 len += t.Text.Length;
@@ -271,8 +271,8 @@ public static class MarkdownRenderer
         TokKind.Keyword => App.Brush("TkKeyword"), TokKind.String => App.Brush("TkString"),
         TokKind.Comment => App.Brush("TkComment"), TokKind.Number => App.Brush("TkNumber"),
         TokKind.Type => App.Brush("TkType"), TokKind.Func => App.Brush("TkFunc"),
-        TokKind.Meta => App.Brush("TkMeta"), TokKind.Add => App.Brush("TkAdded"),
-        TokKind.Remove => App.Brush("TkRemoved"),
+        TokKind.Meta => App.Brush("TkMeta"), TokKind.Added => App.Brush("TkAdded"),
+        TokKind.Removed => App.Brush("TkRemoved"),
         _ => App.Brush("TkPlain"),
     };
 }

@@ -250,7 +250,7 @@ public class ChatPage
                     case "error":
                         cur?.Flush();
                         costText.Text = "ответ: " + e.Cost + (e.SpentToday != null ? $" · сегодня {e.SpentToday} из {e.DayLimit}" : "");
-                        w.UpdateLimit(e.SpentToday, e.DayLimit, e.LeftKop >= 0);
+                        w.UpdateLimit(e.SpentToday, e.DayLimit, w.Me?.DayLimitKop ?? 0);
                         if (e.Type == "error") AddError(e.Message ?? "ошибка");
                         if (e.Status == "tool_limit")
                             feed.Children.Add(Ui.Row(Ui.Muted(e.Message ?? "", 13), Ui.Btn("Продолжить", () => Send(true), "Outline", new Thickness(10, 0, 0, 0))));

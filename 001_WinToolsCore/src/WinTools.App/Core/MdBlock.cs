@@ -1,3 +1,0 @@
-namespace WinTools.Core;
-
-public abstract record MdBlock;
