@@ -250,9 +250,9 @@ internal class Server(IConfiguration cfg, ToolHub hub)
         }
         foreach (var v in Items(facts.ValueKind == JsonValueKind.Object && facts.TryGetProperty("disks", out var disks) ? disks : default, "volumes"))
         {
-            double size = Num(v, "size"), free = Num(v, "free");
+            double size = Num(v, "size_gb"), free = Num(v, "free_gb");
             if (size <= 0 || free / size >= 0.1) continue;
-            string drive = Str(v, "drive") is { Length: > 0 } dr ? dr : Str(v, "letter");
+            string drive = Str(v, "drive");
             problems.Add(new(free / size < 0.05 ? "critical" : "warning", $"Диск {drive} почти заполнен", $"Свободно {free / size:P0} места.",
                 "Удалите временные файлы и ненужные программы."));
             acts.Add(new("Cleanup", $"Очистить диск {drive}", $"На диске {drive} осталось {free / size:P0} места.", new { targets = new[] { "temp", "wu_cache" } }));
@@ -442,9 +442,7 @@ internal class Server(IConfiguration cfg, ToolHub hub)
     private static int Int(JsonElement e, string k) => Get(e, k) is { ValueKind: JsonValueKind.Number } v && v.TryGetInt32(out var n) ? n : 0;
     private static IEnumerable<JsonElement> Items(JsonElement e, string k) => Get(e, k) is { ValueKind: JsonValueKind.Array } v ? v.EnumerateArray() : [];
 
-    /// <summary>Число из поля k или k_* (free, free_gb, size_bytes…): томам важна лишь доля свободного места.</summary>
-    private static double Num(JsonElement e, string k) => e.ValueKind != JsonValueKind.Object ? 0
-        : e.EnumerateObject().FirstOrDefault(p => p.Name == k || p.Name.StartsWith(k + "_")).Value is { ValueKind: JsonValueKind.Number } v ? v.GetDouble() : 0;
+    private static double Num(JsonElement e, string k) => Get(e, k) is { ValueKind: JsonValueKind.Number } v ? v.GetDouble() : 0;
 
     private static Version V(string s) =>
         Regex.Match(s, @"\d+(\.\d+){0,3}").Value is var m && Version.TryParse(m.Contains('.') ? m : m + ".0", out var v) ? v : new(0, 0);

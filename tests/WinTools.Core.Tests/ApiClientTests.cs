@@ -25,7 +25,7 @@ public class ApiClientTests
         await using var s = await StandInServer.Start();
         var broken = JsonSerializer.Deserialize<JsonElement>("""
             {"devices":[{"name":"Сетевой адаптер","instance_id":"PCI\\VEN_8086&DEV_15B8\\3&1","error":28,"error_text":"драйвер не установлен"}],
-             "disks":{"volumes":[{"drive":"C:","size":100,"free":60}]}}
+             "disks":{"volumes":[{"drive":"C:","size_gb":100,"free_gb":60}]}}
             """);
         var healthy = new { devices = Array.Empty<object>() };
         var ids = await Task.WhenAll(s.Api.CreateReport(broken, false), s.Api.CreateReport(healthy, true));

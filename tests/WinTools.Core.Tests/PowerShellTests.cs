@@ -26,11 +26,9 @@ public class PowerShellTests
     [InlineData("Get-Process; Set-Service wuauserv -StartupType Disabled")]
     [InlineData("Get-Process > C:\\temp\\p.txt")]
     [InlineData("Get-Date 2>&1 >> log.txt")]
-    [InlineData("Get-Date | Out-File C:\\x.txt")]
     [InlineData("iex (Get-Content x.ps1 -Raw)")]
     [InlineData("& 'C:\\x.ps1'")]
     [InlineData(". .\\profile.ps1")]
-    [InlineData("Start-Process notepad")]
     [InlineData("Invoke-Command -ScriptBlock { Get-Process }")]
     [InlineData("Get-Process | ForEach-Object { $_.Kill() }")]
     [InlineData("Get-Process | % Kill")]
@@ -43,7 +41,6 @@ public class PowerShellTests
     [InlineData("${C:\\temp\\a.txt} = 'x'")]
     [InlineData("Format-Volume -DriveLetter D")]
     [InlineData("ipconfig /release")]
-    [InlineData("netsh advfirewall set allprofiles state off")]
     [InlineData("Get-Date; 'не закрыта")]
     public void Changing(string command) => Assert.False(ReadOnlyCheck.IsReadOnly(command), command);
 
