@@ -10,7 +10,7 @@ Get-CimInstance Win32_PnPSignedDriver | ForEach-Object { if ($_.DeviceID) { $dri
 $list = @(foreach ($d in Get-CimInstance Win32_PnPEntity) {
     try {
         $err = [int]$d.ConfigManagerErrorCode
-        if (($ProblemsOnly -and $err -eq 0) -or ($Class -and "$($d.PNPClass)" -notlike $Class)) { continue }
+        if (($ProblemsOnly -and $err -in 0, 45) -or ($Class -and "$($d.PNPClass)" -notlike $Class)) { continue }
         $drv = $drivers[$d.DeviceID]
         [pscustomobject]@{
             name = $d.Name; class = "$($d.PNPClass)"; instance_id = $d.DeviceID; error = $err

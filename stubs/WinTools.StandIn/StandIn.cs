@@ -296,6 +296,7 @@ internal class Server(IConfiguration cfg, ToolHub hub)
     {
         var said = new StringBuilder();
         var results = new List<string>();
+        var tools = new List<Msg>(); // сообщения инструментов сохраняются вместе с ответом, когда он кончится
         string? status = null, message = null;
         bool failed = false;
         try
@@ -320,7 +321,7 @@ internal class Server(IConfiguration cfg, ToolHub hub)
                        body = r is { } z ? Str(z, "body") : "Программа на компьютере не на связи — инструмент не выполнен.",
                        content = r is { } w ? Str(w, "content") : body;
                 Emit(ch, new { type = "tool_result", call_id = callId, name, ok, summary, body });
-                lock (gate) ch.Messages.Add(new(Next(), "tool", content, new { name, arg, ok, summary, body }, model, 0));
+                tools.Add(new(Next(), "tool", content, new { name, arg, ok, summary, body }, model, 0));
                 results.Add($"- `{name}` — {(ok ? "✓" : "✕")} {summary}");
             }
             foreach (var part in Chunks(Compose(text, results, status, calls.Count), 4))
@@ -341,6 +342,7 @@ internal class Server(IConfiguration cfg, ToolHub hub)
             Charge(cost);
             ch.CostKop += cost;
             ch.Updated = DateTime.UtcNow;
+            ch.Messages.AddRange(tools);
             ch.Messages.Add(new(Next(), "assistant", said.ToString(), failed ? new { error = message } : status == null ? null : new { status }, model, cost));
             done = new
             {

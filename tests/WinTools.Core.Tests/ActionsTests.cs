@@ -5,17 +5,18 @@ namespace WinTools.Core.Tests;
 /// <summary>Действия так, как их вызывает ИИ через ToolRunner; здесь — только то, что не меняет систему.</summary>
 public class ActionsTests
 {
-    private bool asked;
+    private bool asked, allow;
+    private readonly List<string> statuses = [];
 
     private Task<ToolResult> Call(string name, object args)
     {
         using var api = new ApiClient("http://127.0.0.1:1");
-        var runner = new ToolRunner(api, _ => { asked = true; return Task.FromResult(false); }, null);
+        var runner = new ToolRunner(api, _ => { asked = true; return Task.FromResult(allow); }, statuses.Add);
         return runner.Handle(new ToolCall { Name = name, Args = JsonSerializer.SerializeToElement(args) }, default);
     }
 
     [Fact]
-    public async Task UnknownCleanupTargetOrRepairFails()
+    public async Task UnknownCleanupTargetOrRepairFailsAndRepairWithoutArgumentsRuns()
     {
         var clean = await Call("Cleanup", new { targets = new[] { "нет" }, analyze = true });
         Assert.False(clean.Ok);
@@ -26,6 +27,11 @@ public class ActionsTests
         Assert.False(repair.Ok);
         Assert.Contains("нет", repair.Content);
         Assert.False(asked);
+
+        allow = true; // команда без аргументов идёт в PowerShell; здесь такого командлета нет — код завершения, не исключение
+        var update = await Call("RunRepair", new { scenario = "defender_update" });
+        Assert.True(update.Ok, update.Content);
+        Assert.StartsWith("Обновление баз Defender: код завершения", update.Content);
     }
 
     [Fact]
@@ -45,6 +51,7 @@ public class ActionsTests
             Assert.Contains("файлов 1", r.Content);
             Assert.True(File.Exists(old) && File.Exists(fresh));
             Assert.False(asked);
+            Assert.Equal(["Оцениваю объём…", ""], statuses);
         }
         finally { Environment.SetEnvironmentVariable("TEMP", was == "" ? null : was); Directory.Delete(dir, true); }
     }

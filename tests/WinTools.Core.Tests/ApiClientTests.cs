@@ -38,7 +38,7 @@ public class ApiClientTests
         Assert.Contains("Сетевой адаптер", problem.Title);
         var act = Assert.Single(bad.Analysis.Actions);
         Assert.Equal(("FindDriver", @"PCI\VEN_8086&DEV_15B8\3&1"), (act.Tool, act.Args.GetProperty("instance_id").GetString()));
-        Assert.Equal([ids[1], ids[0]], (await s.Api.Reports()).Select(r => r.Id));
+        Assert.Equal(ids.OrderDescending(), (await s.Api.Reports()).Select(r => r.Id)); // новые сверху; два запроса идут одновременно
     }
 
     [Fact]

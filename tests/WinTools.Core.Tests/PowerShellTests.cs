@@ -75,6 +75,18 @@ public class PowerShellTests
     }
 
     [Fact]
+    public async Task ProblemDevicesLeaveOutUnpluggedOnes()
+    {
+        // Win32_PnPEntity здесь нет: устройства с кодами 0 (работает), 28 (нет драйвера), 45 (не подключено)
+        string run = "function Get-CimInstance($c) { if ($c -eq 'Win32_PnPEntity') { foreach ($e in 0, 28, 45) { [pscustomobject]@{ Name = \"d$e\"; DeviceID = \"ID$e\"; ConfigManagerErrorCode = $e } } } }; & "
+                     + Ps.Q(Path.Combine(AppContext.BaseDirectory, "Modules", "Devices.ps1"));
+        async Task<string> Errors(string args) => string.Join(",", JsonDocument.Parse((await Ps.Run(run + args, 60)).Output).RootElement
+            .EnumerateArray().Select(d => $"{d.GetProperty("error")}:{d.GetProperty("error_text")}"));
+        Assert.Equal("28:драйвер не установлен", await Errors(" -ProblemsOnly"));
+        Assert.Equal("0:,28:драйвер не установлен,45:не подключено", await Errors(""));
+    }
+
+    [Fact]
     public async Task LongCommandTimesOut()
     {
         using var api = new ApiClient("http://127.0.0.1:1");

@@ -237,7 +237,7 @@ public static class Actions
         if (scenario == "chkdsk" && drive.Trim() != "")
             cmd = cmd.Replace("%SystemDrive%", Regex.Match(drive.Trim(), @"^([A-Za-z]):?\\?$") is { Success: true } m
                 ? m.Groups[1].Value.ToUpperInvariant() + ":" : throw Fail("диск указывается буквой, например D:"));
-        int timeout = scenario is "sfc" or "dism" or "chkdsk" or "defender_scan" ? 3600 : 600, sp = cmd.IndexOf(' ');
+        int timeout = scenario is "sfc" or "dism" or "chkdsk" or "defender_scan" ? 3600 : 600, sp = (cmd + " ").IndexOf(' ');
         var (code, output) = cmd[..sp].EndsWith(".exe") ? await Exec(cmd[..sp], Environment.ExpandEnvironmentVariables(cmd[(sp + 1)..]), timeout, ct)
             : await Ps.Run(cmd, timeout, ct) is var p ? (p.TimedOut ? -1 : p.ExitCode, p.Text.Trim()) : default;
         string res = code switch { 0 => "выполнено", -1 => "не завершилось вовремя", _ => $"код завершения {code}" };

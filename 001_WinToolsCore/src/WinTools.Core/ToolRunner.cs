@@ -168,7 +168,8 @@ public class ToolRunner
         status?.Invoke("Точка восстановления…");
         string rp = await Actions.RestorePoint("Перед командой ИИ-мастера", ct);
         status?.Invoke("Выполняю команду…");
-        var r = await Ps.Run(cmd, timeout, ct);
+        PsResult r;
+        try { r = await Ps.Run(cmd, timeout, ct); } finally { status?.Invoke(""); }
         Log.Action("PowerShell", cmd, r.Ok ? "выполнено" : $"код {r.ExitCode}");
         var res = Result(r, true);
         return new ToolResult { Ok = res.Ok, Content = res.Content + "\n(" + rp + ")", Summary = res.Summary, Body = res.Body, Lang = res.Lang, Executed = true };
@@ -214,7 +215,8 @@ public class ToolRunner
         if (c.Bool("analyze"))
         {
             status?.Invoke("Оцениваю объём…");
-            string t = await Actions.Cleanup(targets, true, ct);
+            string t;
+            try { t = await Actions.Cleanup(targets, true, ct); } finally { status?.Invoke(""); }
             return new ToolResult { Ok = true, Content = t, Summary = t.Split('\n')[0], Body = t };
         }
         return await Change(c, "Очистка", string.Join(", ", targets.Select(x => Actions.CleanTargets[x].name)),
