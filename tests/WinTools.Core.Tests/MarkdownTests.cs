@@ -41,7 +41,8 @@ public class MarkdownTests
         Assert.Equal(["left", "right"], table.Align!);
         Assert.Equal("10", Markdown.Plain(table.Rows[0][1]));
 
-        Assert.Equal(new MdCode("powershell", "Get-Volume", false), blocks[4]);
+        Assert.Equal(new MdCode("powershell", "Get-Volume", true), blocks[4]);
+        Assert.Equal(new MdCode("", "ещё пишется", false), Markdown.Parse("```\nещё пишется").Single()); // ответ ещё идёт
         Assert.Equal("цитата", Markdown.Plain(Assert.IsType<MdParagraph>(Assert.IsType<MdQuote>(blocks[5]).Blocks[0]).Inlines));
 
         var inl = Assert.IsType<MdParagraph>(blocks[6]).Inlines.Where(i => i.Style != MdStyle.Text).ToList();

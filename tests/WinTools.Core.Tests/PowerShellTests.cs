@@ -42,6 +42,9 @@ public class PowerShellTests
     [InlineData("Format-Volume -DriveLetter D")]
     [InlineData("ipconfig /release")]
     [InlineData("Get-Date; 'не закрыта")]
+    [InlineData("Test-ComputerSecureChannel -Rep")]
+    [InlineData("Test-ComputerSecureChannel -Repair:$true")]
+    [InlineData("Test-ComputerSecureChannel –Repair")]
     public void Changing(string command) => Assert.False(ReadOnlyCheck.IsReadOnly(command), command);
 
     private static ToolCall Call(object args) => new() { Name = "PowerShell", Args = JsonSerializer.SerializeToElement(args) };

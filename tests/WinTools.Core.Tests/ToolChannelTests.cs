@@ -9,12 +9,14 @@ public class ToolChannelTests
     {
         string file = Path.GetTempFileName();
         await File.WriteAllTextAsync(file, "строка журнала\nвторая строка");
-        var events = await Ask(_ => Task.FromResult(true), "ReadFile " + JsonSerializer.Serialize(new { path = file }));
+        ConfirmRequest? asked = null;
+        var events = await Ask(q => { asked = q; return Task.FromResult(true); }, "ReadFile " + JsonSerializer.Serialize(new { path = file }));
 
         Assert.Equal("ReadFile", Assert.Single(events, e => e.Type == "tool_start").Name);
         var r = Assert.Single(events, e => e.Type == "tool_result");
         Assert.True(r.Ok);
         Assert.Contains("вторая строка", r.Body);
+        Assert.Equal(file, asked?.What); // содержимое файла уходит на сервер только с согласия
         File.Delete(file);
     }
 

@@ -93,7 +93,7 @@ public static class Markdown
                     code.Append(raw.AsSpan(cut));
                     i++;
                 }
-                blocks.Add(new MdCode(lang, code.ToString(), !closed));
+                blocks.Add(new MdCode(lang, code.ToString(), closed));
                 continue;
             }
 
@@ -113,8 +113,9 @@ public static class Markdown
                 continue;
             }
 
-            if (RuleRe.IsMatch(line) && para.Count == 0)
+            if (RuleRe.IsMatch(line) && (para.Count == 0 || !line.Trim().StartsWith('-')))
             {
+                FlushPara();
                 blocks.Add(new MdRule());
                 i++;
                 continue;

@@ -156,7 +156,8 @@ public static class ReadOnlyCheck
         var args = t[1..];
         if (cmd is "foreach-object" or "foreach" or "%") return args.All(a => a == "{}" || a.StartsWith('-')); // % Kill вызывает метод
         if (ArgsOnly.TryGetValue(cmd, out var ok)) return args.All(a => ok.Contains(a, StringComparer.OrdinalIgnoreCase));
-        if (args.Any(a => a.Equals("-Repair", StringComparison.OrdinalIgnoreCase))) return false;
+        // -Repair в любом виде: сокращённый (у test- командлетов), с :значением, с типографским тире
+        if (args.Any(a => Regex.IsMatch(a, cmd.StartsWith("test-") ? @"^[-–—―]r(e(p(a(ir?)?)?)?)?(:|$)" : @"^[-–—―]repair(:|$)", RegexOptions.IgnoreCase))) return false;
         return Names.Contains(cmd) || Verbs.Any(cmd.StartsWith);
     }
 }

@@ -138,7 +138,7 @@ public class ToolRunner
         catch { return json; }
     }
 
-    private static async Task<ToolResult> ReadFile(ToolCall c)
+    private async Task<ToolResult> ReadFile(ToolCall c)
     {
         string raw = c.Str("path", "");
         string path = Environment.ExpandEnvironmentVariables(raw);
@@ -147,6 +147,9 @@ public class ToolRunner
         if (name is "sam" or "security" or "system" || name.EndsWith(".key") || name.EndsWith(".pfx") || name.Contains("password"))
             return ToolResult.Fail("этот файл не читается — он может содержать секреты");
         int tail = Math.Clamp(c.Int("tail", 200), 10, 2000);
+        // в файле могут быть ключи и пароли, которых список выше не знает: содержимое уходит на сервер только с согласия
+        if (!await confirm(new ConfirmRequest(c.Name, "Прочитать файл", path, $"ИИ получит до {tail} последних строк этого файла.", "low", false)))
+            return ToolResult.Declined();
         await using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
         using var sr = new StreamReader(fs, System.Text.Encoding.UTF8, true);
         string text = await sr.ReadToEndAsync();

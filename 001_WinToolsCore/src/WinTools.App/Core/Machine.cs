@@ -20,6 +20,9 @@ public static class Machine
     {
         try
         {
+            // сначала только чтение: без прав администратора открыть ключ на запись нельзя
+            using (var r = Registry.LocalMachine.OpenSubKey(Key))
+                if (r?.GetValue("MachineUid") is string saved && Guid.TryParse(saved, out _)) return saved;
             using var k = Registry.LocalMachine.CreateSubKey(Key);
             var v = k.GetValue("MachineUid") as string;
             if (v != null && Guid.TryParse(v, out _)) return v;

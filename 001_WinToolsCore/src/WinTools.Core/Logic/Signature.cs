@@ -76,6 +76,7 @@ public static class Signature
         }
         finally
         {
+            Marshal.DestroyStructure<WinTrustFileInfo>(fiPtr);
             Marshal.FreeHGlobal(fiPtr);
         }
 

@@ -215,8 +215,7 @@ public static class MarkdownRenderer
         var copy = new Button { Content = "Копировать", Style = (Style)Application.Current.FindResource("Icon"), FontSize = 12, Margin = new Thickness(0, 1, 4, 1) };
         copy.Click += async (_, _) =>
         {
-            Clip.Set(code);
-            copy.Content = "✓ Скопировано";
+            copy.Content = Clip.Set(code) ? "✓ Скопировано" : "Буфер обмена занят";
             await Task.Delay(1500);
             copy.Content = "Копировать";
         };
@@ -295,12 +294,13 @@ public static class Wheel
 /// и голый SetText тогда бросает исключение.</summary>
 public static class Clip
 {
-    public static void Set(string text)
+    public static bool Set(string text)
     {
         for (int i = 0; i < 5; i++)
         {
-            try { System.Windows.Clipboard.SetText(text); return; }
+            try { System.Windows.Clipboard.SetText(text); return true; }
             catch (COMException) { Thread.Sleep(40); }
         }
+        return false;
     }
 }

@@ -169,8 +169,10 @@ public class ChatPage
         if (busy) return;
         chat = null;
         feed.Children.Clear();
+        busy = true; // пока создаётся разговор, второй Send не начинает ещё один
         try { if (!App.Demo) chat = await w.Api.CreateChat(Model, reportId); }
         catch (Exception ex) { AddError(ex.Message); return; }
+        finally { busy = false; }
         input.Text = text ?? "Разбери этот отчёт проверки: что самое важное и что сделать в первую очередь? Предлагай действия по одному.";
         await Send();
     }
@@ -214,8 +216,10 @@ public class ChatPage
         if (busy || (text == "" && !cont)) return;
         if (App.Demo) return;
         if (!w.Online) AddNote("Нет связи с приложением на сервере — ИИ ответит, но проверить компьютер не сможет, пока связь не вернётся.");
+        busy = true; // пока создаётся разговор, второй Send не начинает ещё один
         try { chat ??= await w.Api.CreateChat(Model); }
         catch (Exception ex) { AddError(ex.Message); return; }
+        finally { busy = false; }
         if (feed.Children.Count > 0 && feed.Children[0] is TextBlock { Text: "Спросите своими словами" }) feed.Children.Clear();
         input.Text = "";
         if (!cont) AddUser(text);
