@@ -24,7 +24,7 @@ public class AppsPage
 
         query = Ui.Field("");
         query.KeyDown += (_, e) => { if (e.Key == Key.Enter) _ = Search(); };
-        st.Children.Add(Ui.Row((UIElement)query,
+        st.Children.Add(Ui.Row(query,
             Ui.Btn("Найти", () => _ = Search(), "Primary", new Thickness(8, 0, 8, 0)),
             Ui.Btn("Проверить обновления", () => _ = Updates(), "Outline")));
 

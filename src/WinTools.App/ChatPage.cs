@@ -108,10 +108,9 @@ public class ChatPage
 
     private static string ModelTitle(string id)
     {
-        var s = id;
-        if (s.Contains("sonnet")) return "Claude Sonnet — основная";
-        if (s.Contains("opus")) return "Claude Opus — сложные случаи";
-        if (s.Contains("haiku")) return "Claude Haiku — быстрая и дешёвая";
+        if (id.Contains("sonnet")) return "Claude Sonnet — основная";
+        if (id.Contains("opus")) return "Claude Opus — сложные случаи";
+        if (id.Contains("haiku")) return "Claude Haiku — быстрая и дешёвая";
         return id;
     }
 

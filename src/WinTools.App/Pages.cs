@@ -156,7 +156,7 @@ public class CheckPage
                 : "Проверь, какие программы можно обновить, и предложи обновить важные.");
             return "Передал ИИ в чат.";
         }
-        var rr = await w.RunTool(act.Tool, act.Args.ValueKind == System.Text.Json.JsonValueKind.Object ? (object)act.Args : new { });
+        var rr = await w.RunTool(act.Tool, act.Args.ValueKind == System.Text.Json.JsonValueKind.Object ? act.Args : new { });
         return (rr.Ok ? "✓ " : "✕ ") + MainWindow.Trim(rr.Content.Replace("Ошибка: ", ""), 600);
     }
 }

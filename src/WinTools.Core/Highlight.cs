@@ -170,7 +170,6 @@ public static class Highlight
                             : next == '(' ? TokKind.Func
                             : char.IsUpper(word[0]) && lang is "csharp" or "java" or "kotlin" or "typescript" or "rust" or "go" ? TokKind.Type
                             : TokKind.Plain;
-                        if (lang == "json" && kind == TokKind.Plain) kind = TokKind.Plain;
                         Add(kind, word); i += word.Length; continue;
                     }
                 }
