@@ -8,7 +8,7 @@ public partial class App : Application
 {
     public static bool Demo { get; private set; }
     public static string StartPage { get; private set; } = "check";
-    public static string? SnapshotPath { get; private set; }
+    public static string? ScreenshotPath { get; private set; }
 
     public static System.Windows.Media.Brush Brush(string key) => (System.Windows.Media.Brush)Current.FindResource(key);
 
@@ -22,7 +22,7 @@ public partial class App : Application
             {
                 case "--demo": Demo = true; break;
                 case "--page": StartPage = Next(i) ?? StartPage; i++; break;
-                case "--screenshot": SnapshotPath = Next(i); i++; break;
+                case "--screenshot": ScreenshotPath = Next(i); i++; break;
                 case "--scheduled": Shutdown(await Scheduled.Run()); return;
             }
         new MainWindow().Show();

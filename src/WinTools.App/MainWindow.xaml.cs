@@ -87,7 +87,7 @@ public partial class MainWindow : Window
             SetConn(true);
             DemoData.Fill(this);
             Show(App.StartPage);
-            if (App.SnapshotPath != null) await SaveSnapshot(App.SnapshotPath);
+            if (App.ScreenshotPath != null) await SaveScreenshot(App.ScreenshotPath);
             return;
         }
         var t = TokenStore.Load();
@@ -296,7 +296,7 @@ public partial class MainWindow : Window
     });
 
     /// <summary>Режим --screenshot: подождать загрузки данных, снять окно в PNG, закрыться.</summary>
-    public async Task SaveSnapshot(string path)
+    public async Task SaveScreenshot(string path)
     {
         await Task.Delay(700);
         UpdateLayout();

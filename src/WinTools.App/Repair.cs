@@ -42,7 +42,7 @@ public class RepairPage
         page.Children.Add(cleanOut);
 
         page.Children.Add(Ui.H2("Ремонт Windows"));
-        foreach (var (key, (label, cmd, ask)) in Actions.Repairs)
+        foreach (var (key, (label, _, _)) in Actions.Repairs)
         {
             var how = key switch {
                 "sfc" => "Если Windows ведёт себя странно, падают системные программы.",
