@@ -344,7 +344,7 @@ public class ChatPage
         private void Render()
         {
             dirty = false;
-            box.Document = new FlowDocument { PagePadding = new Thickness(0), FontSize = 14.5, Foreground = App.Brush("Text") };
+            box.Document = new FlowDocument { PagePadding = new Thickness(0), FontSize = MarkdownRenderer.BaseSize, Foreground = App.Brush("Text") };
             MarkdownRenderer.Render(box.Document, text);
         }
     }
