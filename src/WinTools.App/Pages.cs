@@ -10,7 +10,6 @@ public class CheckPage
     private readonly System.Windows.Controls.StackPanel progress = new();
     private readonly System.Windows.Controls.StackPanel result = new();
     private readonly MainWindow w;
-    private readonly System.Windows.Controls.StackPanel body;
     private readonly System.Windows.Controls.Button runBtn;
     private bool running, loadedOnce;
 
@@ -18,7 +17,7 @@ public class CheckPage
     {
         this.w = w;
         var (scroll, body) = Ui.Page("Проверка компьютера", "Соберём сведения о системе — железо, драйверы, журналы ошибок, диски, синие экраны, безопасность, обновления — и ИИ составит понятное заключение. Проверка ничего не меняет и идёт 1–3 минуты.");
-        Root = scroll; this.body = body;
+        Root = scroll;
         runBtn = Ui.Btn("Проверить компьютер", () => Run(), "Primary");
         runBtn.Padding = new System.Windows.Thickness(18, 9, 18, 9); runBtn.FontSize = 15;
         body.Children.Add(Ui.Row(runBtn));
